@@ -116,20 +116,20 @@ internal static class LoadoutPages
         // Each row's index is offset from the value it stores: masks run 5 to 10, so 7 masks is
         // index 2, and choosing index 3 stores 8.
         _masksRow = MenuKit.AddIconOption(page, Loc.T("loadout.masks"), Range(5, 10), l.masks - 5, i => _change(x => x.masks = 5 + i),
-            (i, strip) => { if (!StatArt.DrawHealth(strip, 5 + i, _get().crest)) DrawRepeated(strip, null, 5 + i, 10, new Vector2(34, 46), 46); }, tall: false, width: ListWidth);
+            (i, strip) => { if (!StatArt.DrawHealth(strip, 5 + i, _get().crest)) DrawRepeated(strip, null, 5 + i, 10, new Vector2(34, 46), 46); }, rowWidth: ListWidth);
         // Silk runs 9 to 18, so index 0 stores 9 and index 9 stores 18.
         MenuKit.AddIconOption(page, Loc.T("loadout.silk"), Range(9, 18), l.silk - 9, i => _change(x => x.silk = 9 + i),
-            (i, strip) => { if (!StatArt.DrawSilk(strip, 9 + i)) DrawRepeated(strip, null, 9 + i, 18, new Vector2(20, 34), 26); }, tall: false, width: ListWidth);
+            (i, strip) => { if (!StatArt.DrawSilk(strip, 9 + i)) DrawRepeated(strip, null, 9 + i, 18, new Vector2(20, 34), 26); }, rowWidth: ListWidth);
         MenuKit.AddIconOption(page, Loc.T("loadout.silk_hearts"), Range(0, 3), l.silkHearts, i => _change(x => x.silkHearts = i),
-            (i, strip) => DrawRepeated(strip, StatArt.SilkHeart, i, 3, new Vector2(58, 62), 70), tall: false, width: ListWidth);
+            (i, strip) => DrawRepeated(strip, StatArt.SilkHeart, i, 3, new Vector2(58, 62), 70), rowWidth: ListWidth);
         // Needle level uses the index directly, labelled by `Loadout.NeedleNames`; pips are drawn
         // for up to 4 levels.
         MenuKit.AddIconOption(page, Loc.T("loadout.needle"), Loadout.NeedleNames, l.needle, i => _change(x => x.needle = i),
-            (i, strip) => DrawLevel(strip, StatArt.NeedleLevel(i), i, 4, rotateIcon: true), tall: true, width: ListWidth);
+            (i, strip) => DrawLevel(strip, StatArt.NeedleLevel(i), i, 4, rotateIcon: true), rowWidth: ListWidth);
         MenuKit.AddIconOption(page, Loc.T("loadout.tool_pouch"), Range(0, 4), l.toolPouch, i => _change(x => x.toolPouch = i),
-            (i, strip) => DrawLevel(strip, StatArt.Pouch, i, 4), tall: false, width: ListWidth);
+            (i, strip) => DrawLevel(strip, StatArt.Pouch, i, 4), rowWidth: ListWidth);
         MenuKit.AddIconOption(page, Loc.T("loadout.crafting_kit"), Range(0, 4), l.craftingKit, i => _change(x => x.craftingKit = i),
-            (i, strip) => DrawLevel(strip, StatArt.Kit, i, 4), tall: false, width: ListWidth);
+            (i, strip) => DrawLevel(strip, StatArt.Kit, i, 4), rowWidth: ListWidth);
 
         // Vesticrest colours: a multi-select where the index is blue + 2·yellow.
         MenuKit.AddIconOption(page, Loc.T("loadout.vesticrests"), VesticrestNames,
@@ -160,7 +160,7 @@ internal static class LoadoutPages
                     UiArt.AddImage(strip, "Slot" + b, StatArt.SlotFrame(type),
                         new Vector2(58, 58), new Vector2(-strip.sizeDelta.x / 2f + 34 + (b * 70), 0), colour);
                 }
-            }, tall: true, width: ListWidth);
+            }, rowWidth: ListWidth);
 
         // Display names are the same `Crests()` list the dial uses, so dial index i always maps to
         // `crests[i]`.
@@ -189,7 +189,7 @@ internal static class LoadoutPages
             var crest = ToolItemManager.GetCrestByName(crests[i].Name);
             var icon = crest ? crest.CrestSprite : null;
             if (icon) UiArt.AddImage(strip, "Icon", icon, UiArt.Fit(icon, new Vector2(80, 70)), new Vector2(-strip.sizeDelta.x / 2f + 45, 0));
-        }, tall: true, width: ListWidth, showHealth: false);
+        }, rowWidth: ListWidth);
         _belowCrest = MenuKit.AddButton(page, Loc.T("loadout.abilities"), openAbilities);
         // Builds the panel last, after `_belowCrest` exists, so the navigation links can reach it.
         BuildCrestPanel(page);

@@ -472,7 +472,7 @@ internal static class MenuKit
     }
 
     // A text component with the game's own font, centre anchored so it can be positioned explicitly.
-    public static UnityEngine.UI.Text AddLabel(Transform parent, string text, Vector2 pos, Vector2 size, int fontSize = 36, TextAnchor align = TextAnchor.MiddleCenter)
+    public static UnityEngine.UI.Text AddLabel(Transform parent, string text, Vector2 pos, Vector2 size, int fontSize = 36, TextAnchor alignment = TextAnchor.MiddleCenter)
     {
         // Takes its font from the first Text in the option template, including inactive children;
         // the font stays null if there is none.
@@ -486,7 +486,7 @@ internal static class MenuKit
         var t = go.GetComponent<UnityEngine.UI.Text>();
         t.font = font;
         t.fontSize = fontSize;
-        t.alignment = align;
+        t.alignment = alignment;
         t.horizontalOverflow = HorizontalWrapMode.Wrap;
         t.verticalOverflow = VerticalWrapMode.Overflow;
         // Labels never catch pointer events, so buttons beneath them still receive clicks.

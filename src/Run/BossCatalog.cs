@@ -13,7 +13,6 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
-using BossRush.Upgrades;
 namespace BossRush.Run
 {
     // Boss database. catalog.json in the storage folder is created at first run and can be edited by hand.

@@ -4,7 +4,6 @@
  * Reset must capture the run's PlayerData first. Apply re-snapshots if it is handed a different
  * instance. Only bool fields can be set by name. Names are resolved through reflection and cached.
  */
-using BossRush.Boss;
 using HarmonyLib;
 using System.Collections.Generic;
 using System.Linq;

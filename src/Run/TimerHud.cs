@@ -5,7 +5,6 @@
  * DontDestroyOnLoad, so Destroy has to tear them down. The warning line shows the HP watcher's
  * warning, or, when that is empty, a note from ShowNote until it expires.
  */
-using BossRush.Boss;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
