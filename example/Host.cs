@@ -41,7 +41,7 @@ namespace BossRush.Example
         {
             SceneManager.LoadScene(Isolation.TitleScene);
             new GameObject("UIManager").AddComponent<UIManager>().Start();
-            Frames(2);
+            Frames(20);
         }
 
         public void Frames(int n, float dt = 1f / 60f)
@@ -88,7 +88,7 @@ namespace BossRush.Example
         {
             if (s is MenuButton b) b.OnSubmit(new BaseEventData());
             else if (s is MenuOptionHorizontal o) o.OnMove(new AxisEventData { moveDir = left ? MoveDirection.Left : MoveDirection.Right });
-            Frames(3);
+            Frames(20);
         }
 
         public Selectable Find(string label) => Buttons().FirstOrDefault(s => Label(s).StartsWith(label, StringComparison.OrdinalIgnoreCase));
@@ -97,7 +97,7 @@ namespace BossRush.Example
         {
             var page = BossRush.Menu.MenuKit.CurrentPage;
             if (page != null && page.Back && page.Back.gameObject.activeInHierarchy) Press(page.Back);
-            else Frames(3);
+            else Frames(20);
         }
 
         public string Title_ => BossRush.Menu.MenuKit.CurrentPage?.Title ?? "Title menu";
