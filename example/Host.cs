@@ -33,7 +33,21 @@ namespace BossRush.Example
             UnityEngine.Object.DontDestroyOnLoad(pluginHost);
             Plugin = pluginHost.AddComponent<Plugin>();
             SceneManager.sceneLoaded += (scene, _) => BuildRoom(scene);
+            AddGear();
             Title();
+        }
+
+        /// <summary>The game's crests and tools, which the loadout pages offer.</summary>
+        private static void AddGear()
+        {
+            foreach (var (name, slots) in new[] { ("Hunter", new[] { ToolItemType.Red, ToolItemType.Blue, ToolItemType.Yellow }), ("Reaper", new[] { ToolItemType.Red, ToolItemType.Red, ToolItemType.Blue }) })
+                ToolItemManager.Crests.Add(new ToolCrest
+                {
+                    name = name, DisplayName = new TeamCherry.Localization.LocalisedString(name),
+                    Slots = slots.Select((t, i) => new ToolCrest.SlotInfo { Type = t, Position = new Vector2(i - 1, 0) }).ToArray(),
+                });
+            foreach (var (name, type) in new[] { ("Straight Pin", ToolItemType.Red), ("Druid's Eye", ToolItemType.Blue), ("Compass", ToolItemType.Yellow) })
+                ToolItemManager.Tools.Add(new ToolItem { name = name, Type = type, DisplayName = new TeamCherry.Localization.LocalisedString(name), Description = new TeamCherry.Localization.LocalisedString(name) });
         }
 
         /// <summary>Loads the title scene and starts its UI manager, as the game does at the front.</summary>

@@ -53,7 +53,7 @@ namespace BossRush.Tests
         {
             Open(h, "Boss Rush");
             h.Press(h.Find("Start Run"));
-            Assert.True(h.Until(() => BossRushRun.Active && h.Bosses().Count > 0));
+            Assert.True(h.Until(() => BossRushRun.Active && h.Bosses().Count > 0), h.Title_ + string.Join("\n", BepInEx.Logging.ManualLogSource.Lines.TakeLast(15)));
             h.Frames(30, 0.1f);
         }
 

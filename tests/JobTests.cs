@@ -70,7 +70,7 @@ namespace BossRush.Tests
             Settings(Custom("defeatedBellBeast", "defeatedLace1"));
             StartRush(h);
             h.Hurt(5);
-            Assert.True(h.Until(() => BossRushRun.Save.deaths == 1 && h.Bosses().Count > 0 && h.Game.playerData.health == 5));
+            Assert.True(h.Until(() => BossRushRun.Save.deaths == 1 && !h.Hero.cState.dead && h.Game.playerData.health == 5));
             Assert.Equal(0, BossRushRun.Save.bossIndex);
 
             var s = Custom("defeatedBellBeast", "defeatedLace1");
