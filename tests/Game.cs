@@ -25,6 +25,8 @@ namespace BossRush.Tests
                 _host.Boot();
             }
             _host.Title();
+            HarmonyLib.AccessTools.Field(typeof(BossRush.Menu.MenuKit), "_opening").SetValue(null, false);
+            _host.Frames(40, 0.1f);
             foreach (var f in Directory.Exists(BossRushStorage.Folder) ? Directory.GetFiles(BossRushStorage.Folder, "*", SearchOption.AllDirectories) : Array.Empty<string>())
                 if (Path.GetFileName(f) != "catalog.json") File.Delete(f);
             foreach (var name in new[] { "_settings", "_loadout" })
