@@ -91,7 +91,6 @@ namespace BossRush.Run
         /// <summary>Entry health and silk below 0 mean full; otherwise they are clamped to the new maximum.</summary>
         public static void Apply(Loadout loadout, PlayerData pd, int entryHealth, int entrySilk)
         {
-            loadout.Clamp();
             pd.maxHealthBase = loadout.masks;
             pd.silkMax = loadout.silk;
             pd.silkRegenMax = loadout.silkHearts;
