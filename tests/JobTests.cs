@@ -134,10 +134,11 @@ namespace BossRush.Tests
             Assert.False(BossRushStorage.LoadSettings().showTimer);
             Assert.Null(h.Find("Debug: Invincible"));
 
-            Settings(new RunSettings { debugUnlocked = true });
-            AccessTools.Field(typeof(BossRushMenu), "_settings").SetValue(null, null);
-            MenuKit.Refresh(MenuKit.CurrentPage);
-            h.Frames(3);
+            foreach (var key in new[] { KeyCode.UpArrow, KeyCode.DownArrow, KeyCode.UpArrow, KeyCode.DownArrow, KeyCode.LeftArrow, KeyCode.RightArrow, KeyCode.LeftArrow, KeyCode.RightArrow })
+            {
+                Input.Press(key);
+                h.Frames(2);
+            }
             h.Press(h.Find("Debug: Invincible"));
             h.Press(h.Find("Debug: One-Hit Kills"));
             h.Press(h.Find("Debug: Flight"));

@@ -37,6 +37,19 @@ namespace BossRush.Tests
         }
 
         [Fact]
+        public void AbilitySwitchedOffStaysOffAfterReload()
+        {
+            Fresh();
+            var l = new Loadout();
+            l.abilities.Remove("hasDash");
+            BossRushStorage.SaveLoadout(l);
+            BossRushStorage.SaveLoadout(BossRushStorage.LoadLoadout());
+            var loaded = BossRushStorage.LoadLoadout().abilities;
+            Assert.DoesNotContain("hasDash", loaded);
+            Assert.Equal(loaded.Distinct(), loaded);
+        }
+
+        [Fact]
         public void TestRunsBackUpAndRestoreThePlayersRun()
         {
             Fresh();

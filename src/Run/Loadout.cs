@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
+using Newtonsoft.Json;
 
 namespace BossRush.Run
 {
@@ -26,6 +27,8 @@ namespace BossRush.Run
         public bool vesticrestYellow;
         /// <summary>Tool name per Vesticrest colour, keyed by the ToolItemType's name.</summary>
         public Dictionary<string, string> vesticrestTools = new Dictionary<string, string>();
+        /// <summary>All abilities when new; a loaded file's list replaces it instead of adding to it.</summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> abilities = Abilities.Select(a => a.Item1).ToList();
 
         /// <summary>Needle levels, 0 the plain needle.</summary>
