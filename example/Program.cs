@@ -2,7 +2,8 @@
  * The example: boots the stand-in game with the plug-in, then reads commands from standard input
  * and prints what the plug-in shows. Commands: a number presses that button (or steps that option
  * right), "<n" steps it left, "back", "hit [damage]", "hurt [masks]", "f8", "key <KeyCode name>"
- * (presses that key, e.g. UpArrow or F9), "wait [seconds]", "quit". The config folder is ./BepInEx/config unless BEPINEX_CONFIG_PATH says otherwise.
+ * (presses that key, e.g. UpArrow or F9), "wait [seconds]", "quit". The config folder is
+ * ./BepInEx/config unless BEPINEX_CONFIG_PATH says otherwise.
  */
 using System;
 using System.Globalization;
