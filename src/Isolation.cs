@@ -203,9 +203,10 @@ namespace BossRush
             // For set "run" the id is the plugin's GUID followed by ".run", which the owner check
             // in DisableAll relies on.
             var harmony = new Harmony("com.bossrushmod.silksong.bossrush." + set);
-            // Each class is patched separately; an exception from one stops the loop and goes to
-            // the caller.
-            foreach (var type in classes) harmony.CreateClassProcessor(type).Patch();
+            // Each class is patched separately; an exception from one stops the loop, takes off
+            // what the classes before it patched, and goes to the caller.
+            try { foreach (var type in classes) harmony.CreateClassProcessor(type).Patch(); }
+            catch { harmony.UnpatchSelf(); throw; }
             return harmony;
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the host: the game's title menu (not the game's own code). UIManager.Start builds
 // a plain version of what the plug-in clones: the main menu buttons, the extras screen (Title,
-// Content/Credits, Back) and the fullscreen option row. Show/Hide just switch screens on and off.
+// Content/Credits, Back), the fullscreen option row and a save slot showing five masks. Show/Hide
+// just switch screens on and off.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -69,9 +70,14 @@ public class SaveSlotButton : MonoBehaviour
 }
 public class SaveProfileHealthBar : MonoBehaviour
 {
-    private Image healthTemplate;
+    internal Image healthTemplate;
     public int Shown;
-    public void ShowHealth(int masks, bool steelSoul, string crestId) => Shown = masks;
+    /// <summary>Adds one copy of the template beside it per mask; earlier copies are not removed.</summary>
+    public void ShowHealth(int masks, bool steelSoul, string crestId)
+    {
+        Shown = masks;
+        for (int i = 0; i < masks; i++) Instantiate(healthTemplate.gameObject, healthTemplate.transform.parent).SetActive(true);
+    }
 }
 public class SaveProfileSilkBar : MonoBehaviour
 {
@@ -142,6 +148,9 @@ public class UIManager : MonoBehaviour
         var slot = Rect("SlotOne", options).gameObject.AddComponent<SaveSlotButton>();
         slotOne = slot;
         slot.healthSlots = Rect("HealthSlots", slot.transform).gameObject.AddComponent<SaveProfileHealthBar>();
+        slot.healthSlots.healthTemplate = Rect("Mask", slot.healthSlots.transform).gameObject.AddComponent<Image>();
+        slot.healthSlots.healthTemplate.gameObject.SetActive(false);
+        slot.healthSlots.ShowHealth(5, false, "");
         slot.silkBar = Rect("SilkBar", slot.transform).gameObject.AddComponent<SaveProfileSilkBar>();
         UIGoToMainMenu();
     }

@@ -357,7 +357,8 @@ namespace UnityEngine
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
         public Vector3 TransformPoint(Vector3 p) => position + Vector3.Scale(lossyScale, p);
         public void Translate(Vector3 d) => position += d;
-        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
+        /// <summary>Walks the children by index as Unity does, so a child destroyed on the way shifts the rest.</summary>
+        public IEnumerator GetEnumerator() { for (int i = 0; i < Children.Count; i++) yield return Children[i]; }
     }
 
     public class RectTransform : Transform

@@ -158,6 +158,9 @@ namespace BossRush.Tests
             h.Press(h.Find("Starter Loadout"));
             h.Press(h.Find("Masks"));
             Assert.Equal(6, BossRushStorage.LoadLoadout().masks);
+            // The row's health bar, cloned from the save slot's, shows the 6 masks and none of the slot's
+            var bar = Object.FindObjectsByType<SaveProfileHealthBar>(FindObjectsSortMode.None).Single(b => b.name == "HealthBar");
+            Assert.Equal(6, bar.transform.Cast<Transform>().Count(c => c.gameObject.activeSelf));
             h.Back();
             h.Press(h.Find("Start Run"));
             Assert.True(h.Until(() => BossRushRun.Active && h.Bosses().Count > 0));
@@ -200,6 +203,27 @@ namespace BossRush.Tests
             Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Any(o => o.StartsWith(Plugin.PluginGuid)));
             h.Title();
             Assert.True(Isolation.MenuOn && Plugin.Instance.enabled);
+
+            // A patch class that throws takes off what its half had patched so far, run or menu
+            bool Patched(string half) => Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.PluginGuid + half));
+            void Broken(string half, System.Action install)
+            {
+                var classes = (System.Type[])AccessTools.Field(typeof(Isolation), half).GetValue(null);
+                var last = classes[^1];
+                classes[^1] = typeof(BrokenPatch);
+                try { install(); } finally { classes[^1] = last; }
+            }
+            Broken("RunPatches", () => Assert.False(Isolation.EnableRun()));
+            Assert.False(Patched(".run"));
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Tut_01");
+            Broken("MenuPatches", () => Assert.ThrowsAny<System.Exception>(Isolation.EnableMenu));
+            Assert.False(Patched(".menu"));
+            h.Title();
+            Assert.True(Isolation.MenuOn);
         }
     }
+
+    /// <summary>Its target doesn't exist, so patching it throws.</summary>
+    [HarmonyPatch(typeof(UIManager), "NoSuchMethod")]
+    internal static class BrokenPatch { private static void Prefix() { } }
 }

@@ -66,8 +66,14 @@ namespace BossRush.Tests
         public void OldCatalogIsRebuiltKeepingCustomEntries()
         {
             Fresh();
-            File.WriteAllText(Config("catalog.json"), "{\"version\": 1, \"bosses\": [{\"id\": \"defeatedBellBeast\", \"name\": \"Edited\", \"gate\": \"door1\"}, {\"id\": \"myBoss\", \"name\": \"Mine\", \"scene\": \"X\"}]}");
+            // A file that can't be read gives the defaults and is left as it is, to be mended
+            var broken = "{\"version\": 30, \"bosses\": [{\"id\": \"myBoss\"},";
+            File.WriteAllText(Config("catalog.json"), broken);
             var load = HarmonyLib.AccessTools.Method(typeof(BossCatalog), "Load");
+            Assert.DoesNotContain((List<BossDef>)load.Invoke(null, null), b => b.id == "myBoss");
+            Assert.Equal(broken, File.ReadAllText(Config("catalog.json")));
+
+            File.WriteAllText(Config("catalog.json"), "{\"version\": 1, \"bosses\": [{\"id\": \"defeatedBellBeast\", \"name\": \"Edited\", \"gate\": \"door1\"}, {\"id\": \"myBoss\", \"name\": \"Mine\", \"scene\": \"X\"}]}");
             var list = (List<BossDef>)load.Invoke(null, null);
             var bell = list.Single(b => b.id == "defeatedBellBeast");
             Assert.Equal("Bell Beast", bell.name);

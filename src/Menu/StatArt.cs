@@ -193,7 +193,7 @@ namespace BossRush.Menu
             if (template)
             {
                 template.gameObject.SetActive(false);
-                foreach (Transform child in template.transform.parent)
+                foreach (Transform child in template.transform.parent.Cast<Transform>().ToList())
                     if (child != template.transform) UnityEngine.Object.DestroyImmediate(child.gameObject);
             }
 

@@ -131,6 +131,8 @@ namespace BossRush.Run
         /// </summary>
         private static string FilePath => Path.Combine(BossRushStorage.Folder, "catalog.json");
         private static List<BossDef> _cache;
+        /// <summary>Set by Load while catalog.json can't be read; Save then leaves the file as it is.</summary>
+        private static bool _unreadable;
         /// <summary>
         /// The first access triggers Load, and every later call returns the same list object. Edits
         /// made to catalog.json after that point are not seen this session, and changes made to the
@@ -242,10 +244,10 @@ namespace BossRush.Run
             // A null file after this point means either no file existed or it could not be parsed.
             BossCatalogFile file = null;
             // A parse or read failure is logged and treated like a missing file. The upgrade path
-            // then runs, and the file is overwritten with rebuilt defaults, so its entries are not
-            // kept.
-            try { if (File.Exists(FilePath)) file = JsonConvert.DeserializeObject<BossCatalogFile>(File.ReadAllText(FilePath)); }
-            catch (Exception ex) { Plugin.Log.LogError($"Failed to read {FilePath}: {ex}"); }
+            // then runs on rebuilt defaults, but the file is not written over, so its entries stay
+            // there to be mended.
+            try { _unreadable = false; if (File.Exists(FilePath)) file = JsonConvert.DeserializeObject<BossCatalogFile>(File.ReadAllText(FilePath)); }
+            catch (Exception ex) { _unreadable = true; Plugin.Log.LogError($"Failed to read {FilePath}: {ex}"); }
             // An empty list stands in for no file, so the lookups below need no null checks.
             var saved = file?.bosses ?? new List<BossDef>();
             // A file with no version field deserializes with version 0, which also counts as an
@@ -303,9 +305,10 @@ namespace BossRush.Run
         /// </summary>
         public static void Save(List<BossDef> list = null)
         {
-            // With no argument, the cached list is written. If the catalog was never loaded,
-            // nothing is written, which avoids replacing the file with an empty list.
-            if (list == null) list = _cache; if (list == null) return;
+            // With no argument, the cached list is written. If the catalog was never loaded, or its
+            // file couldn't be read, nothing is written, which avoids replacing the file with an
+            // empty list or with the defaults.
+            if (list == null) list = _cache; if (list == null || _unreadable) return;
             // Creating the folder first lets the first-ever save succeed. A write failure is only
             // logged, so the in-memory list and the file can differ afterwards.
             try { Directory.CreateDirectory(BossRushStorage.Folder); File.WriteAllText(FilePath, JsonConvert.SerializeObject(new BossCatalogFile { version = Version, bosses = list }, Formatting.Indented)); }

@@ -193,8 +193,9 @@ namespace BossRush.Run
             BossBanner.BlackNow();
             BossBanner.Show(BossCatalog.DisplayName(Current), Save.bossIndex + 1, Save.stages.Count, BossCatalog.Icon(Current));
             // The banner stays black until arrival or the watchdog calls LiftBlack, which fades it
-            // once.
+            // once; its clock starts with this room change.
             _fadeInOnArrival = true;
+            _transitionStartedAt = Time.unscaledTime;
 
             var gm = GameManager.instance;
             // Once per run: starting a new run must not stack a second handler on the first.
