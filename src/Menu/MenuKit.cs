@@ -168,7 +168,7 @@ internal static class MenuKit
     /// <summary>
     /// Copies the children into a list so callers can destroy them during the loop.
     /// </summary>
-    static IEnumerable<Transform> Children(this Transform t)
+    internal static IEnumerable<Transform> Children(this Transform t)
     {
         var list = new List<Transform>();
         foreach (Transform c in t) list.Add(c);

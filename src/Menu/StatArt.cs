@@ -193,7 +193,7 @@ namespace BossRush.Menu
             if (template)
             {
                 template.gameObject.SetActive(false);
-                foreach (Transform child in template.transform.parent.Cast<Transform>().ToList())
+                foreach (var child in template.transform.parent.Children())
                     if (child != template.transform) UnityEngine.Object.DestroyImmediate(child.gameObject);
             }
 
