@@ -218,7 +218,7 @@ namespace BossRush.Menu
             var shown = CatalogButtons.Where(b => b).ToList();
             for (int i = 0; i < shown.Count; i++)
                 MenuKit.Link(shown[i],
-                    i > 0 ? shown[i - 1] : (Selectable)_tabRow,
+                    i > 0 ? shown[i - 1] : _tabRow,
                     i < shown.Count - 1 ? shown[i + 1] : page.Back,
                     shown[i], shown[i]);
             MenuKit.Link(_tabRow, page.Back, shown.FirstOrDefault() ?? page.Back);
@@ -321,7 +321,7 @@ namespace BossRush.Menu
                 case Focus.Pager:
                     // The pager may be gone when the page count fell to one; the last order row,
                     // and then the tab row, take its place.
-                    MenuKit.Select(_pager ? _pager : OrderButtons.LastOrDefault() ?? (Selectable)_tabRow);
+                    MenuKit.Select(_pager ? _pager : OrderButtons.LastOrDefault() ?? _tabRow);
                     break;
             }
         }

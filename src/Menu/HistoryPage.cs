@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BossRush.Run;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace BossRush.Menu
 {

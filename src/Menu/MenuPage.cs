@@ -5,10 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GlobalEnums;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace BossRush.Menu;

@@ -14,12 +14,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BossRush;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using BepInEx.Logging;
-using HutongGames.PlayMaker;
 
 namespace BossRush.Run
 {

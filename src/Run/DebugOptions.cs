@@ -5,15 +5,9 @@
  * invincibility, LateTick moves the flying hero after her own update, and the Harmony postfix
  * finishes any enemy a hit leaves alive.
  */
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using BepInEx.Bootstrap;
-using Newtonsoft.Json;
 using UnityEngine;
-using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace BossRush.Run
 {

@@ -7,6 +7,7 @@
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace BossRush.Run;
@@ -20,7 +21,7 @@ internal static class Vesticrests
   {
     var list = new List<(string, ToolItemType)>();
     // The predicate uses Unity's bool conversion to skip destroyed instances.
-    var floating = System.Linq.Enumerable.FirstOrDefault(UnityEngine.Resources.FindObjectsOfTypeAll<InventoryFloatingToolSlots>(), c => (UnityEngine.Object)c);
+    var floating = UnityEngine.Resources.FindObjectsOfTypeAll<InventoryFloatingToolSlots>().FirstOrDefault(c => c);
     if (!floating) return list;
     if (ConfigsField?.GetValue(floating) is not Array configs) return list;
     object active = null;
@@ -36,8 +37,8 @@ internal static class Vesticrests
       var id = slot.GetType().GetField("Id")?.GetValue(slot) as string;
       var type = slot.GetType().GetField("Type")?.GetValue(slot);
       // Slots with an empty id or a non-ToolItemType type are skipped.
-      if (!string.IsNullOrEmpty(id) && type is ToolItemType tit)
-        list.Add((id, tit));
+      if (!string.IsNullOrEmpty(id) && type is ToolItemType slotType)
+        list.Add((id, slotType));
     }
     return list;
   }
