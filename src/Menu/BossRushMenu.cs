@@ -186,7 +186,7 @@ internal static class BossRushMenu
             // _intermission. Every edit goes through Change.
             LoadoutPages.Init(_loadoutPage, _pickerPage,
                         () => Loadout,
-                        edit => Change(edit));
+                        Change);
 
             DebugOptions.Load();
 
@@ -207,7 +207,7 @@ internal static class BossRushMenu
                 SetPageTitle(_historyStatsPage, ResultsTitle(run));
                 StatsPages.Show(run, _historyStatsPage);
             });
-            CustomOrderPage.Init(_customPage, () => Settings, () => SaveSettings());
+            CustomOrderPage.Init(_customPage, () => Settings, SaveSettings);
 
             // As with the history pages, this builder reads _statsBossPage when it runs, and the
             // next statement assigns it.

@@ -25,7 +25,7 @@ internal static class MenuKit
     /// Custom state written to menuState once a page has finished showing; UIGoBackPatch checks for
     /// it, and the close and game-start paths replace it with MAIN_MENU.
     /// </summary>
-    public const global::GlobalEnums.MainMenuState MenuState = (global::GlobalEnums.MainMenuState)16978;
+    public const GlobalEnums.MainMenuState MenuState = (GlobalEnums.MainMenuState)16978;
 
     /// <summary>
     /// UIManager passed to Init; every coroutine here is started on it, so nothing works before
@@ -72,7 +72,7 @@ internal static class MenuKit
     /// Every page created since the last Init; SetupActivePatch scans it to find the page that owns
     /// a screen.
     /// </summary>
-    static readonly System.Collections.Generic.List<MenuPage> Pages = new();
+    static readonly List<MenuPage> Pages = new();
 
     /// <summary>
     /// Page now on screen, or null while the game's own menus are showing.

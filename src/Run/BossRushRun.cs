@@ -507,7 +507,7 @@ namespace BossRush.Run
         }
 
         /// <summary>Drop destroyed loaders from the game's list before it unloads scenes.</summary>
-        [HarmonyPatch(typeof(SceneAdditiveLoadConditional), "Unload", typeof(UnityEngine.SceneManagement.Scene),
+        [HarmonyPatch(typeof(SceneAdditiveLoadConditional), "Unload", typeof(Scene),
             typeof(List<UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<UnityEngine.ResourceManagement.ResourceProviders.SceneInstance>>))]
         private static class PurgeDeadLoadersPatch
         {
@@ -549,7 +549,7 @@ namespace BossRush.Run
             {
                 if (!Active) return;
                 scene = Current.scene;
-                marker = BossRushRun.ResolveGate(Current);
+                marker = ResolveGate(Current);
             }
         }
 

@@ -301,7 +301,7 @@ internal static class FightControl
         if (string.IsNullOrEmpty(boss.endFsm)) return false;
         // Latched, so the boss stays beaten even after the FSM leaves the end state.
         if (_endFsmHit) return true;
-        var colon = boss.endFsm!.LastIndexOf(':');
+        var colon = boss.endFsm.LastIndexOf(':');
         var slash = colon < 0 ? -1 : boss.endFsm.LastIndexOf('/', colon);
         if (colon < 0 || slash < 0) return false;
         // While nothing matches, the search runs again on every call; the first FSM in the boss's
@@ -933,13 +933,13 @@ internal static class FightControl
             yield return null;
         }
         var own = HeroController.instance;
-        if (FightControl.HeldFor > 0) log.Add($"held {FightControl.HeldFor:0.0}s for the floor");
+        if (HeldFor > 0) log.Add($"held {HeldFor:0.0}s for the floor");
         ArenaSpawn.Result? found;
         // A planned spawn within 8 units of the hero is accepted as is; otherwise ArenaSpawn.Find
         // picks a spot and the hero is teleported, or she stays at the door when none is found.
-        if (FightControl.PlannedSpawn.HasValue && own && Vector2.Distance(own.transform.position, FightControl.PlannedSpawn.Value) < 8)
+        if (PlannedSpawn.HasValue && own && Vector2.Distance(own.transform.position, PlannedSpawn.Value) < 8)
         {
-            log.Add($"spawn {FightControl.PlannedSpawn.Value} ({FightControl.PlannedFrom})");
+            log.Add($"spawn {PlannedSpawn.Value} ({PlannedFrom})");
         }
         else
         {
@@ -993,7 +993,7 @@ internal static class FightControl
         Plugin.Instance.StartCoroutine(SkipHudAppear());
         BossRushRun.LiftBlack();
         if (wasFaded && wakes == 0)
-            FightControl.FadeScreenIn();
+            FadeScreenIn();
 
         // The main boss's BattleScene is searched through its parents, inactive ones included; no
         // boss means no battle handling.
@@ -1004,7 +1004,7 @@ internal static class FightControl
         // that object.
         if (!string.IsNullOrEmpty(boss.skipBattle))
         {
-            var skip = BossRushRun.FindInRoom(boss, boss.skipBattle!);
+            var skip = BossRushRun.FindInRoom(boss, boss.skipBattle);
             _skipBattle = skip ? skip.GetComponent<BattleScene>() : null;
         }
         else _skipBattle = null;
@@ -1039,7 +1039,7 @@ internal static class FightControl
         {
             var interactAt = Time.realtimeSinceStartup + 1.5f;
             while (Time.realtimeSinceStartup < interactAt) yield return null;
-            var trigger = BossRushRun.FindInRoom(boss, boss.interact!)?.GetComponent<InteractableBase>();
+            var trigger = BossRushRun.FindInRoom(boss, boss.interact)?.GetComponent<InteractableBase>();
             if (trigger)
             {
                 if (!trigger.gameObject.activeInHierarchy) trigger.gameObject.SetActive(true);
@@ -1310,7 +1310,7 @@ internal static class FightControl
         // A pattern with a hierarchy path is looked up in the room directly.
         if (pattern.Contains("/") && !pattern.EndsWith('*'))
         {
-            var single = BossRushRun.FindInRoom(boss, pattern!);
+            var single = BossRushRun.FindInRoom(boss, pattern);
             return single ? new List<GameObject> { single.gameObject } : new List<GameObject>();
         }
         // A trailing '*' is a prefix match.
@@ -1657,7 +1657,7 @@ internal static class FightControl
         var h = (Vector2)gm.playerData.hazardRespawnLocation;
         var trouble = WhyUnsafe(h);
         if (trouble == null || IsPlatformMarker(boss, h)) return;
-        Nullable<Vector2> use = null;
+        Vector2? use = null;
         string how = null;
         if (LastSafeGround != null && SafeRespawn(LastSafeGround.Value))
         {
@@ -1727,11 +1727,10 @@ internal static class FightControl
             && InArena(h) && !Physics2D.OverlapPoint(h, ArenaSpawn.TerrainMask);
         if (!fallY && !SafeRespawn(h))
         {
-            var gm2 = GameManager.instance;
             FixHazardRespawn(BossRushRun.Current);
             // If FixHazardRespawn found nothing, this is still the old spot, it fails SafeRespawn,
             // and the code falls through to relock the camera where she is.
-            var after = (Vector2)gm2.playerData.hazardRespawnLocation;
+            var after = (Vector2)gm.playerData.hazardRespawnLocation;
             if (SafeRespawn(after))
             {
                 Plugin.Log.LogInfo($"Boss Rush: Hornet came back from a hazard at {h} ({WhyUnsafe(h)}): teleported to {after}");
