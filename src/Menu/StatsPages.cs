@@ -324,7 +324,7 @@ namespace BossRush.Menu
                 // A heading may use the smaller gap to its neighbours minus 12, and the last
                 // column only its left gap. Time gets min(500, 170) - 12 = 158, and silk gets 150
                 // - 12 = 138.
-                if (i > 0) MenuKit.FitWidth(header, Mathf.Min(x - Columns[i - 1].Width, i + 1 < Columns.Length ? Columns[i + 1].Width - x : float.MaxValue) - 12);
+                if (i > 0) MenuKit.FitWidth(header, Mathf.Min(x - Columns[i - 1].X, i + 1 < Columns.Length ? Columns[i + 1].X - x : float.MaxValue) - 12);
             }
 
             // Page 1 takes entries 12 to 23.
@@ -340,7 +340,7 @@ namespace BossRush.Menu
                 Sprite icon = BossCatalog.Icon(BossCatalog.Get(b.id));
                 // A boss without an icon just shows its name; the icon sits 300 left of the name
                 // column's position.
-                if (icon) UiArt.AddImage(page.Free, "Icon", icon, UiArt.Fit(icon, new Vector2(38, 38)), new Vector2(Columns[0].Width - 300, y));
+                if (icon) UiArt.AddImage(page.Free, "Icon", icon, UiArt.Fit(icon, new Vector2(38, 38)), new Vector2(Columns[0].X - 300, y));
 
                 // The cells follow Columns order, so the masks lost column shows damage taken. The
                 // number counts across pages, so the first row of page 1 is 13.
@@ -358,7 +358,7 @@ namespace BossRush.Menu
                 for (int c = 0; c < Columns.Length; c++)
                 {
                     // The name sits right after its icon.
-                    Text cell = MenuKit.AddLabel(page.Free, cells[c], new Vector2(Columns[c].Width + (c == 0 ? 20 : 0), y),
+                    Text cell = MenuKit.AddLabel(page.Free, cells[c], new Vector2(Columns[c].X + (c == 0 ? 20 : 0), y),
                         new Vector2(c == 0 ? 520 : 180, 40), 28, Columns[c].Anchor);
                     cell.horizontalOverflow = HorizontalWrapMode.Overflow;
                     if (c == 0 && Flagged(b)) cell.color = MenuKit.MaxColor;
@@ -374,7 +374,7 @@ namespace BossRush.Menu
 
         /// Left-aligned names, centred headings and numbers under them,
         /// with a horizontal position per column.
-        private static readonly (string Key, float Width, TextAnchor Anchor)[] Columns =
+        private static readonly (string Key, float X, TextAnchor Anchor)[] Columns =
         {
             ("stats.col.boss", -540, TextAnchor.MiddleLeft),
             ("stats.col.time", -40, TextAnchor.MiddleCenter),

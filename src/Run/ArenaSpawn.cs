@@ -236,23 +236,23 @@ internal static class ArenaSpawn
         // The probe ceiling is 2 below the scene top. It has no limit when there is no GameManager
         // or the scene is 4 units tall or less.
         float ceiling = gm && gm.sceneHeight > 4f ? gm.sceneHeight - 2f : float.MaxValue;
-        var col = new Vector2(x, Mathf.Clamp(anchor.y + 2f, 1f, ceiling));
-        var col2 = col;
+        var column = new Vector2(x, Mathf.Clamp(anchor.y + 2f, 1f, ceiling));
+        var probe = column;
         // If the start point is inside terrain, climb in 2-unit steps (up to 24 units) without
         // passing the ceiling.
-        for (int i = 0; i < 12 && Physics2D.OverlapPoint(col2, TerrainMask) && col2.y + 2f <= ceiling; i++) col2.y += 2f;
-        if (Physics2D.OverlapPoint(col2, TerrainMask))
+        for (int i = 0; i < 12 && Physics2D.OverlapPoint(probe, TerrainMask) && probe.y + 2f <= ceiling; i++) probe.y += 2f;
+        if (Physics2D.OverlapPoint(probe, TerrainMask))
         {
-            col2 = col;
+            probe = column;
             // If it is still buried, restart and descend 1 unit at a time (up to 40 steps),
             // stopping at y 1.
-            for (int i = 0; i < 40 && Physics2D.OverlapPoint(col2, TerrainMask) && col2.y > 1f; i++) col2.y--;
-            if (Physics2D.OverlapPoint(col2, TerrainMask)) return false;
+            for (int i = 0; i < 40 && Physics2D.OverlapPoint(probe, TerrainMask) && probe.y > 1f; i++) probe.y--;
+            if (Physics2D.OverlapPoint(probe, TerrainMask)) return false;
         }
-        col = col2;
+        column = probe;
         // Cast 60 units down from the free point to find the floor; no hit means there is no floor
         // in range.
-        RaycastHit2D hit = Physics2D.Raycast(col, Vector2.down, 60f, TerrainMask);
+        RaycastHit2D hit = Physics2D.Raycast(column, Vector2.down, 60f, TerrainMask);
         if (!hit.collider) return false;
         var g = hit.point + new Vector2(0f, 0.2f);
         if (g.y < 0.5f || g.y > ceiling) return false;

@@ -646,10 +646,10 @@ namespace BossRush.Run
                 FightControl.HoldUntilGround(pos.Value);
                 // Face the room's main boss on respawn.
                 var marker = _spawnPoint.GetComponent<RespawnMarker>();
-                var boss_obj = ArenaSpawn.MainBoss(boss);
+                var mainBoss = ArenaSpawn.MainBoss(boss);
                 // Faces right when no main boss is found or it stands at or right of the spawn.
                 // For example, spawn x 10 with boss x 25 faces right; boss x 4 faces left.
-                if (marker) marker.respawnFacingRight = !boss_obj || boss_obj.transform.position.x >= pos.Value.x;
+                if (marker) marker.respawnFacingRight = !mainBoss || mainBoss.transform.position.x >= pos.Value.x;
                 __result = _spawnPoint.transform;
             }
         }

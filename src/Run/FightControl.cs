@@ -205,8 +205,8 @@ internal static class FightControl
             // Room enemies are matched by name against the end objects, then the main boss is
             // added if it is not already listed.
             _timerBosses.AddRange(ArenaSpawn.RoomEnemies(boss).Where(h => names.Contains(h.name)));
-            var done = ArenaSpawn.MainBoss(boss);
-            if (done != null && !_timerBosses.Contains(done)) _timerBosses.Add(done);
+            var mainBoss = ArenaSpawn.MainBoss(boss);
+            if (mainBoss != null && !_timerBosses.Contains(mainBoss)) _timerBosses.Add(mainBoss);
             // If nothing is found more than WaitWindow (3 s) after arrival, the fight is declared
             // on without closing gates. Example: arrival at t=10, a search at t=13.2 that finds no
             // body sets _fightOn.
@@ -1228,8 +1228,8 @@ internal static class FightControl
             if (a[0] == '-' || a[0] == '+')
             {
                 var targets = FindAll(boss, a.Substring(1));
-                var body = a[0] == '+';
-                foreach (var go in targets) go.SetActive(body);
+                var activate = a[0] == '+';
+                foreach (var go in targets) go.SetActive(activate);
                 return $"{a} x{targets.Count}";
             }
 
@@ -1722,10 +1722,10 @@ internal static class FightControl
         var h = (Vector2)hero.transform.position;
         var gm = GameManager.instance;
         var marker = gm && gm.playerData != null ? (Vector2)gm.playerData.hazardRespawnLocation : h;
-        var fallY = IsPlatformMarker(BossRushRun.Current, marker)
+        var onFallingPlatform = IsPlatformMarker(BossRushRun.Current, marker)
             && Mathf.Abs(h.x - marker.x) < 2 && h.y <= marker.y + 1
             && InArena(h) && !Physics2D.OverlapPoint(h, ArenaSpawn.TerrainMask);
-        if (!fallY && !SafeRespawn(h))
+        if (!onFallingPlatform && !SafeRespawn(h))
         {
             FixHazardRespawn(BossRushRun.Current);
             // If FixHazardRespawn found nothing, this is still the old spot, it fails SafeRespawn,
