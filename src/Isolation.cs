@@ -202,7 +202,7 @@ namespace BossRush
         {
             // For set "run" the id is the plugin's GUID followed by ".run", which the owner check
             // in DisableAll relies on.
-            var harmony = new Harmony("com.bossrushmod.silksong.bossrush." + set);
+            var harmony = new Harmony(Plugin.PluginGuid + "." + set);
             // Each class is patched separately; an exception from one stops the loop, takes off
             // what the classes before it patched, and goes to the caller.
             try { foreach (var type in classes) harmony.CreateClassProcessor(type).Patch(); }

@@ -140,7 +140,7 @@ internal static class ArenaSpawn
     /// </summary>
     public static IEnumerable<HealthManager> RoomEnemies(BossDef boss) => UnityEngine.Object
         .FindObjectsByType<HealthManager>(FindObjectsInactive.Include, FindObjectsSortMode.None)
-        .Where(h => h && InRoom(h.gameObject.scene, boss) && FightControl.MaxHp(h) < 50_000 && h.name != "NPC");
+        .Where(h => h && InRoom(h.gameObject.scene, boss) && FightControl.MaxHp(h) < Difficulty.DummyHp && h.name != "NPC");
 
     /// <summary>
     /// Prefers the highest-MaxHp enemy whose name is in EndObjects. Otherwise it takes the
@@ -155,7 +155,7 @@ internal static class ArenaSpawn
             HealthManager named = found.Where(h => want.Contains(h.name)).OrderByDescending(FightControl.MaxHp).FirstOrDefault();
             if (named) return named;
         }
-        return found.OrderByDescending(FightControl.MaxHp).FirstOrDefault(h => FightControl.MaxHp(h) >= 100);
+        return found.OrderByDescending(FightControl.MaxHp).FirstOrDefault(h => FightControl.MaxHp(h) >= Difficulty.BossSizedHp);
     }
 
     /// <summary>

@@ -18,8 +18,8 @@ namespace BossRush.Run
     // and one-hit death for the hero.
     internal static class Difficulty
     {
-        const int BossSizedHp = 100; // below this a HealthManager is never treated as the boss
-        const int DummyHp = 50000;   // at or above this only the boss's listed end objects count
+        internal const int BossSizedHp = 100; // below this a HealthManager is never treated as the boss
+        internal const int DummyHp = 50000;   // at or above this only the boss's listed end objects count
 
         /// <summary>
         /// Set only inside ApplyUnscaled, so the ApplyExtraDamage prefixes let that call through

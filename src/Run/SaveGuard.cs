@@ -12,11 +12,11 @@ using System.Reflection;
 
 namespace BossRush.Run;
 
-// PD save nuked: RunSetup wipes PlayerData, fights unlock achievements + steam stats, every GameManager save path poisons the slot
+// PD save nuked: StageSetup wipes PlayerData, fights unlock achievements + steam stats, every GameManager save path poisons the slot
 internal static class SaveGuard
 {
   static bool _platformPatched;
-  public static bool ForceBlock;  // RunSetup wipe outside a run - nuke guards must hold then too
+  public static bool ForceBlock;  // StageSetup wipe outside a run - nuke guards must hold then too
   static bool Blocking => BossRushRun.Active || ForceBlock;
 
   /// <summary>
@@ -28,7 +28,7 @@ internal static class SaveGuard
   {
     if (_platformPatched) return;
     var platform = Platform.Current;
-    if (platform == null) return;  // not initialised yet - retried from Activate
+    if (platform == null) return;  // not initialised yet - retried from Isolation.EnableRun
     // Set before any patching, so a single patch that fails (Patch logs it) does not cause the
     // pass to be retried.
     _platformPatched = true;
